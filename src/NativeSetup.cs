@@ -304,8 +304,8 @@ namespace CyvaRix.WebSetup
                 DirectoryInfo d = new DirectoryInfo(dir);
                 // Never delete outside our own root: the path is caller input.
                 if (!Regex.IsMatch(d.Name, @"\ACyvaRixSetup-[0-9a-f]{32}\z")
-                    || !string.Equals(d.Parent.FullName.TrimEnd('\\'), Root().TrimEnd('\\'),
-                        StringComparison.OrdinalIgnoreCase))
+                    || !string.Equals(d.Parent.FullName.TrimEnd(Path.DirectorySeparatorChar),
+                        Root().TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
                     return false;
                 // A workspace that is itself a link is removed as a link, never followed.
                 if ((d.Attributes & FileAttributes.ReparsePoint) != 0)
