@@ -42,7 +42,7 @@ namespace CyvaRix.WebSetup.Tests
         [InlineData(200, -1, 9, null, false)]
         [InlineData(200, 8, 4, null, false)]
         [InlineData(200, 8, 8, "gzip", false)]
-        public void SendTakesOnlyAPlainBodyWithinItsMaximum(int status, long declared, int body, string encoding,
+        public async Task SendTakesOnlyAPlainBodyWithinItsMaximum(int status, long declared, int body, string encoding,
             bool accepted)
         {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
@@ -69,7 +69,7 @@ namespace CyvaRix.WebSetup.Tests
                     CancellationToken.None, count => { });
                 if (accepted) send();
                 else Assert.Throws<InvalidDataException>(send);
-                served.Wait();
+                await served;
             }
         }
 
