@@ -10,7 +10,8 @@ mkdir -p "$stubs/run"
 cd "$stubs/run"
 
 if [ ! -f sign.crt ]; then
-    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=CyvaRix Stand-in Root" \
+    # A name of its own: Mono's store keeps the first root of a name and skips a later one.
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=CyvaRix Stand-in Root $(openssl rand -hex 4)" \
         -addext basicConstraints=critical,CA:true -keyout root.key -out root.crt
     leaf() # name, subject, extensions
     {
