@@ -82,15 +82,18 @@ int32_t WinVerifyTrust(void *window, void *action, TrustData *data)
     return WIFEXITED(status) && WEXITSTATUS(status) == 0 ? 0 : TRUST_E_NOSIGNATURE;
 }
 
+/* FILETIME counts 100 ns since 1601. */
+static uint64_t filetime(struct timespec t)
+{
+    return (t.tv_sec + 11644473600ULL) * 10000000 + t.tv_nsec / 100;
+}
+
 /* Mono's file handles here are file descriptors. */
 int32_t GetFileInformationByHandle(intptr_t handle, FileLinks *info)
 {
     struct stat st;
     if (fstat((int)handle, &st) != 0) return 0;
-    /* FILETIME counts 100 ns since 1601. */
-    uint64_t c = (st.st_ctim.tv_sec + 11644473600ULL) * 10000000 + st.st_ctim.tv_nsec / 100;
-    uint64_t a = (st.st_atim.tv_sec + 11644473600ULL) * 10000000 + st.st_atim.tv_nsec / 100;
-    uint64_t w = (st.st_mtim.tv_sec + 11644473600ULL) * 10000000 + st.st_mtim.tv_nsec / 100;
+    uint64_t c = filetime(st.st_ctim), a = filetime(st.st_atim), w = filetime(st.st_mtim);
     info->attributes = S_ISDIR(st.st_mode) ? 0x10 : 0x80; /* DIRECTORY or NORMAL */
     info->c1 = (uint32_t)c; info->c2 = c >> 32;
     info->a1 = (uint32_t)a; info->a2 = a >> 32;
