@@ -343,9 +343,9 @@ namespace CyvaRix.WebSetup
             }
             // Registry64 reads the 64-bit policy hive even from a 32-bit process; a missing key
             // leaves the file values to decide.
-            using (RegistryKey certificates = RegistryKey.OpenBaseKey(
+            using (RegistryKey machine = RegistryKey.OpenBaseKey(
                 RegistryHive.LocalMachine, RegistryView.Registry64))
-            using (RegistryKey key = certificates.OpenSubKey(
+            using (RegistryKey key = machine.OpenSubKey(
                 @"Software\Policies\CyvaRix\Entitlement"))
             {
                 string[][] checks = new[] {
