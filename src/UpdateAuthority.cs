@@ -64,7 +64,8 @@ namespace CyvaRix.WebSetup
         [StructLayout(LayoutKind.Sequential)]
         struct FileLinks
         {
-            public uint attributes, c1, c2, a1, a2, w1, w2, volume, high, low, links, indexHigh, indexLow;
+            public uint attributes, creationLow, creationHigh, accessLow, accessHigh, writeLow, writeHigh, volume,
+                sizeHigh, sizeLow, links, indexHigh, indexLow;
         }
 
         static UpdateAuthority()

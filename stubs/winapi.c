@@ -32,7 +32,8 @@ typedef struct
 
 typedef struct
 {
-    uint32_t attributes, c1, c2, a1, a2, w1, w2, volume, high, low, links, indexHigh, indexLow;
+    uint32_t attributes, creationLow, creationHigh, accessLow, accessHigh, writeLow, writeHigh, volume,
+        sizeHigh, sizeLow, links, indexHigh, indexLow;
 } FileLinks;
 
 #define TRUST_E_NOSIGNATURE ((int32_t)0x800B0100)
@@ -95,11 +96,11 @@ int32_t GetFileInformationByHandle(intptr_t handle, FileLinks *info)
     if (fstat((int)handle, &st) != 0) return 0;
     uint64_t c = filetime(st.st_ctim), a = filetime(st.st_atim), w = filetime(st.st_mtim);
     info->attributes = S_ISDIR(st.st_mode) ? 0x10 : 0x80; /* DIRECTORY or NORMAL */
-    info->c1 = (uint32_t)c; info->c2 = c >> 32;
-    info->a1 = (uint32_t)a; info->a2 = a >> 32;
-    info->w1 = (uint32_t)w; info->w2 = w >> 32;
+    info->creationLow = (uint32_t)c; info->creationHigh = c >> 32;
+    info->accessLow = (uint32_t)a; info->accessHigh = a >> 32;
+    info->writeLow = (uint32_t)w; info->writeHigh = w >> 32;
     info->volume = (uint32_t)st.st_dev;
-    info->high = (uint64_t)st.st_size >> 32; info->low = (uint32_t)st.st_size;
+    info->sizeHigh = (uint64_t)st.st_size >> 32; info->sizeLow = (uint32_t)st.st_size;
     info->links = st.st_nlink;
     info->indexHigh = (uint64_t)st.st_ino >> 32; info->indexLow = (uint32_t)st.st_ino;
     return 1;
