@@ -6,11 +6,7 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
-using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using System.Web.Script.Serialization;
 

@@ -208,7 +208,7 @@ namespace CyvaRix.WebSetup
             if (s == null || s.Length > 180
                 || !Regex.IsMatch(s, @"\A[A-Za-z0-9_./ -]+\z"))
                 throw new InvalidDataException();
-            foreach (string part in s.Split(new[] { '/' }))
+            foreach (string part in s.Split('/'))
                 if (part.Length == 0 || part == "." || part == ".." || part.EndsWith(".")
                     || part.EndsWith(" ")
                     || Regex.IsMatch(part, @"^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])($|\.)",
